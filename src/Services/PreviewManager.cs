@@ -642,7 +642,7 @@ namespace MovieMaker.Bll.Services
         /// <returns>当前导出进度</returns>
         private int GetExportCurrentProgress()
         {
-            return 0;
+            return ExecuteFrameCommand(MovieCommand.ExportCurMapPos);
         }
 
         /// <summary>
@@ -651,7 +651,7 @@ namespace MovieMaker.Bll.Services
         /// <returns>需要导出的总进度</returns>
         private int GetExportTotalProgress()
         {
-            return 0;
+            return ExecuteFrameCommand(MovieCommand.ExportTotalFrame) - 1;
         }
         #endregion
     }

@@ -98,7 +98,7 @@ namespace MovieMaker.Bll.Services
                         model.DisplayImg = Path.Combine(PathUtils.LocalConfigsPath, "SurfaceImages", fileName);
                     }
 
-                    model.ElementModel = cate.ElementModel;
+                    model.ElementModel = cate;
                     list.Add(model);
 
                     if(!m_tplCaches.Contains(model))

@@ -43,7 +43,17 @@ namespace MovieMaker.Bll.Services
 
         public void DeleteCache()
         {
-            
+            foreach (var file in Directory.GetFiles(m_cacheFolder))
+            {
+                try
+                {
+                    File.Delete(file);
+                }
+                catch (Exception ex)
+                {
+                    m_logger?.Log(LogType.Error, "[" + file + "] delete fail", ex);
+                }
+            }
         }
 
         /// <summary>

@@ -17,7 +17,8 @@ using System.Management;
 using System.Runtime.ExceptionServices;
 using System.Windows;
 using System.Xml;
-using static MovieMaker.Models.Model.EnumType;
+using MovieMaker.Models.Model.EnumType;
+using MVVMLight = GalaSoft.MvvmLight;
 
 namespace MovieMaker.Bll.Services
 {

@@ -1,0 +1,10 @@
+namespace MovieMaker.Common.Model
+{
+    public enum SerializerProviderType
+    {
+        SerializerJsonNet,
+        SerializerXml,
+        ProtobufNet,
+        vision
+    }
+}

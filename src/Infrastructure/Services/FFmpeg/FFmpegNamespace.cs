@@ -1,0 +1,4 @@
+// The ffmpeg services live outside this layer; this layer only names their namespace.
+namespace MovieMaker.Infrastructure.Services.FFmpeg
+{
+}
