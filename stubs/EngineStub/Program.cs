@@ -179,7 +179,7 @@ namespace EngineStub
 
         private static string Probe(Property request)
         {
-            string json = Run("ffprobe", $"-v error -print_format json -show_streams -show_format \"{request.FileName}\"");
+            string json = Run("ffprobe", $"-v error -print_format json -show_streams -show_format \"{LocalPath(request.FileName)}\"");
             if (string.IsNullOrWhiteSpace(json))
             {
                 return string.Empty;
@@ -227,7 +227,7 @@ namespace EngineStub
                     Length = frames,
                     Time = FrameUtil.ConvertToFrameString(frames),
                     Duration = milliseconds,
-                    BarFile = DrawWave(request.FileName)
+                    BarFile = DrawWave(LocalPath(request.FileName))
                 };
             }
 
@@ -251,13 +251,13 @@ namespace EngineStub
             string size = !string.IsNullOrEmpty(request.Width) && !string.IsNullOrEmpty(request.Height)
                 ? $"{request.Width}x{request.Height}"
                 : ProfileSize(request.Profile);
-            return Snapshot(request.FileName, request.Position, Fps, size, request.OutFile);
+            return Snapshot(LocalPath(request.FileName), request.Position, Fps, size, LocalPath(request.OutFile));
         }
 
         private static bool Screenshots(ThumbContent request)
         {
             string size = $"{request.Profile.Width}x{request.Profile.Height}";
-            return request.Position.All(p => Snapshot(request.FileName, p, request.Profile.FrameRate, size, Path.Combine(request.OutDir, p + ".png")));
+            return request.Position.All(p => Snapshot(LocalPath(request.FileName), p, request.Profile.FrameRate, size, Path.Combine(LocalPath(request.OutDir), p + ".png")));
         }
 
         private static bool Snapshot(string file, int position, double frameRate, string size, string outFile)
@@ -281,6 +281,14 @@ namespace EngineStub
 
             int height = int.Parse(match.Groups[1].Value);
             return $"{height * 16 / 9 / 2 * 2}x{height}";
+        }
+
+        /// <summary>
+        /// The library names files as on Windows; here they are read with '/' separators.
+        /// </summary>
+        private static string LocalPath(string path)
+        {
+            return path?.Replace('\\', '/');
         }
 
         private static double ParseDouble(string text)
