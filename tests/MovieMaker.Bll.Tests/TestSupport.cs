@@ -27,7 +27,8 @@ namespace MovieMaker.Bll.Tests
     }
 
     /// <summary>
-    /// Sets app settings in the test's own config file; disposing restores the old values.
+    /// Sets app settings in the test's own config file, as the services read it at each use;
+    /// disposing restores the old values.
     /// </summary>
     public sealed class TestConfig : IDisposable
     {
@@ -58,7 +59,6 @@ namespace MovieMaker.Bll.Tests
             config.AppSettings.Settings.Remove(key);
             config.AppSettings.Settings.Add(key, value);
             config.Save();
-            ConfigurationManager.RefreshSection("appSettings");
             return old;
         }
     }

@@ -35,11 +35,12 @@ namespace MovieMaker.Common.Utls
         }
 
         /// <summary>
-        /// The "IsCollectCmds" setting: 1 keeps the commands sent to the engine for saving.
+        /// The "IsCollectCmds" setting, read at each use: 1 keeps the commands sent to the engine
+        /// for saving.
         /// </summary>
         public static bool IsCollectCmds
         {
-            get { return ConfigurationManager.AppSettings["IsCollectCmds"] == "1"; }
+            get { return ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings["IsCollectCmds"]?.Value == "1"; }
         }
     }
 }
