@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Messaging;
 using MovieMaker.Bll.Services;
 using MovieMaker.Common.Utls;
@@ -82,12 +83,12 @@ namespace MovieMaker.Bll.Tests
         }
 
         [Fact]
-        public void DeviceInformationIsRecordedInTheLogFolder()
+        public async Task DeviceInformationIsRecordedInTheLogFolder()
         {
             File.Delete(Path.Combine(PathUtils.CachePath, "deviceinfo.txt"));
             File.Delete(Path.Combine(PathUtils.LogPath, "deviceinfo.txt"));
 
-            new DMPService(m_log, null).RecordDeviceInfoSyn().Wait();
+            await new DMPService(m_log, null).RecordDeviceInfoSyn();
 
             string info = File.ReadAllText(Path.Combine(PathUtils.LogPath, "deviceinfo.txt"));
             Assert.Contains(Environment.MachineName, info);

@@ -336,6 +336,12 @@ namespace MovieMaker.Bll.Tests
             Assert.Equal("red", captions[1].EffectJson["color"]);
             Assert.EndsWith("play.html", captions[1].PlayUrl);
             Assert.Equal("", captions[1].PreviewPath);
+
+            var downloaded = new ClientCategoryFile { Title = "Plain", CatePath = Path.Combine(library, "Classic", "Plain"), SurfaceDnldState = DownloadStates.Success };
+            var pending = new ClientCategoryFile { Title = "Plain", CatePath = downloaded.CatePath, SurfaceDnldState = DownloadStates.NotDownload };
+            var fromClient = Assert.Single(loader.LoadMultipleMaterial(new List<ClientCategoryFile> { downloaded, pending }));
+            Assert.Same(downloaded, fromClient.ElementModel);
+            Assert.Equal("fade", fromClient.EffectName);
         }
 
         [Fact]
@@ -409,7 +415,8 @@ namespace MovieMaker.Bll.Tests
             player.RePlay(-1, -1, 200, false);
             Assert.Equal(200, progress.Last().CurrentFrameNo);
             Assert.Equal(800, player.PlayWidth);
-            player.Stop();
+            player.OpenMovie(0, 640, 360, "atsc_450p_25");
+            Assert.Equal(0, player.CurrentFrameNo);
         }
 
         [Fact]

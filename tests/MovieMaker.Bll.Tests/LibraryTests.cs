@@ -5,6 +5,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using MovieMaker.Bll.Services;
 using MovieMaker.Common.Utls;
 using MovieMaker.Models;
@@ -212,12 +213,12 @@ namespace MovieMaker.Bll.Tests
         }
 
         [Fact]
-        public void RecordGAOpensBrowserAndStartsTrackingHelperWithCefTag()
+        public async Task RecordGAOpensBrowserAndStartsTrackingHelperWithCefTag()
         {
             var record = new RecordGAImpl(new TestLog());
 
             record.DisplayRecord("http://localhost/page?a=1");
-            record.HideRecordAsync("http://localhost/track?id=2").Wait();
+            await record.HideRecordAsync("http://localhost/track?id=2");
 
             Assert.True(Wait.Until(() => EngineFixture.Record("browser").Contains("http://localhost/page?a=1")));
             Assert.Contains("http://localhost/track?id=2&web_tool=cef&cef_version=", EngineFixture.Record("experience"));

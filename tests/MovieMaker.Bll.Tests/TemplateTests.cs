@@ -96,6 +96,12 @@ namespace MovieMaker.Bll.Tests
             Assert.Same(beachCate, beach.ElementModel);
             Assert.Contains(beach, repository.GetAllTpls());
             Assert.Empty(repository.GetTpls(new List<ClientCategoryFile> { beachCate }));
+
+            TemplateFolder(PathUtils.LocalConfigsPath, "Nature", "Beach", "Beach.xml", "Beach.cpp.mmm", "Beach.mmm", "null.png");
+            repository.LoadDnldTpl(beach);
+            Assert.True(beach.IsDownload);
+            Assert.True(beach.Enable);
+            Assert.Equal(Path.Combine(PathUtils.LocalConfigsPath, "TP", "Nature", "Beach", "null.png"), beach.NullFile);
         }
 
         private class ProjectManager : IProjectManager
