@@ -1,5 +1,3 @@
-using System.Configuration;
-
 namespace MovieMaker.Common.Utls
 {
     /// <summary>
@@ -7,13 +5,8 @@ namespace MovieMaker.Common.Utls
     /// </summary>
     public static class FTPUtl
     {
-        public static string Rpt_Url => Setting("rpt_url");
-        public static string Rpt_User => Setting("rpt_user");
-        public static string Rpt_Pwd => Setting("rpt_pwd");
-
-        private static string Setting(string key)
-        {
-            return ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings[key]?.Value;
-        }
+        public static string Rpt_Url => PathUtils.AppSetting("rpt_url");
+        public static string Rpt_User => PathUtils.AppSetting("rpt_user");
+        public static string Rpt_Pwd => PathUtils.AppSetting("rpt_pwd");
     }
 }

@@ -40,7 +40,16 @@ namespace MovieMaker.Common.Utls
         /// </summary>
         public static bool IsCollectCmds
         {
-            get { return ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings["IsCollectCmds"]?.Value == "1"; }
+            get { return AppSetting("IsCollectCmds") == "1"; }
+        }
+
+        /// <summary>
+        /// An appSettings value read from the config file at each call, as the services read
+        /// theirs; null when the key is missing.
+        /// </summary>
+        internal static string AppSetting(string key)
+        {
+            return ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings[key]?.Value;
         }
     }
 }
