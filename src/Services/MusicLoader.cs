@@ -321,6 +321,7 @@ namespace MovieMaker.Bll.Services
             materialModel._Type = MaterialType.Mp3;
             materialModel.Category = categoryName;
             materialModel.IsAdded = false;
+            materialModel.IsDownload = true;
             materialModel.DnldState = DownloadStates.Downloaded;
             materialModel.ElementModel = clientElem;
         }

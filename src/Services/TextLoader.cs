@@ -390,8 +390,7 @@ namespace MovieMaker.Bll.Services
             materialModel.EffectName = effectName;
             materialModel.ThumImagePath = imgFile;
             materialModel.IsAdded = false;
-            // IsDownload is not touched here, unlike the placeholder branch, so it keeps its
-            // earlier value.
+            materialModel.IsDownload = true;
             materialModel.PreviewPath = "";
             materialModel._Type = MaterialType.Text;
             materialModel.TextType = textType;

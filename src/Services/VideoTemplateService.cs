@@ -221,9 +221,7 @@ namespace MovieMaker.Bll.Services
                             string htmlFile = t.Property["resource"].ToString();
                             string htmlFileName = Path.GetFileName(htmlFile);
                             string destPath = Path.Combine(saveDir, htmlFileName);
-                            // No overwrite flag is passed, so two text effects sharing one html
-                            // file make the second copy throw and the whole template fails.
-                            File.Copy(htmlFile, destPath);
+                            File.Copy(htmlFile, destPath, true);
 
                             // 依赖后缀 _customize
                             string htmlFilePathWithoutExtension = Path.GetFileNameWithoutExtension(htmlFile);
@@ -233,7 +231,7 @@ namespace MovieMaker.Bll.Services
                             string customizeHtmlFile = htmlFile.Replace(htmlFilePathWithoutExtension, htmlFilePathWithoutExtension + "_customize");
                             string customizeHtmlFilePathName = Path.GetFileName(customizeHtmlFile);
                             string customizeHtmlPath = Path.Combine(saveDir, customizeHtmlFilePathName);
-                            File.Copy(customizeHtmlFile, customizeHtmlPath);
+                            File.Copy(customizeHtmlFile, customizeHtmlPath, true);
 
                             // With several text effects on one clip, the last one's html file is
                             // the one recorded.

@@ -300,6 +300,7 @@ namespace MovieMaker.Bll.Tests
             loader.LoadSingleMaterial(Path.Combine(cate, "Rain.mp3"));
             loader.ReLoadSingleMaterial(models[1], cate);
             Assert.Equal(DownloadStates.Downloaded, models[1].DnldState);
+            Assert.True(models[1].IsDownload);
             Assert.Equal(Path.Combine(cate, "Rain.mp3"), models[1].PreviewPath);
         }
 
@@ -362,6 +363,7 @@ namespace MovieMaker.Bll.Tests
             Assert.Equal(77, model.FpsLength);
             Assert.Equal("00:00:03.02", model.Duration);
             Assert.Equal(DownloadStates.Success, model.DnldState);
+            Assert.True(model.IsDownload);
         }
 
         [Fact]

@@ -172,14 +172,17 @@ namespace MovieMaker.Bll.Tests
         public void VideoTemplateCopiesTheProjectFilesAndWritesTheBinaryEntity()
         {
             var service = new VideoTemplateService(m_log);
+            var project = Project(MaterialType.Text, false);
+            var effects = project._OperationLogs[0]._videos[0].EffectIds;
+            effects.Add(new AddFilterContent { ID = "fx2", RawModel = effects[0].RawModel, Property = effects[0].Property });
 
-            Assert.True(service.GenerateTemplate("Clips", Project(MaterialType.Text, false)));
+            Assert.True(service.GenerateTemplate("Clips", project));
 
             string folder = service.SavePath;
             Assert.True(new[] { "edit.cpp.mmm", "edit.mmm", "Clips.png", "song.mp3", "title.html", "title_customize.html" }.All(f => File.Exists(Path.Combine(folder, f))));
             var entity = SerializerFactory.GetSerilizer(SerializerProviderType.vision, m_log).DeSerialize<TemplateXmlEntity>(Path.Combine(folder, "Clips.xml"));
             Assert.Equal("Clips", entity.Name);
-            Assert.Equal("fx1", entity.Stages.Single().Clips.Single().EffectIDs);
+            Assert.Equal("fx1,fx2", entity.Stages.Single().Clips.Single().EffectIDs);
 
             service.OpenTplPath();
             Assert.True(Wait.Until(() => EngineFixture.Record("explorer").Contains(folder)));
