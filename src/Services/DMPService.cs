@@ -437,7 +437,15 @@ namespace MovieMaker.Bll.Services
                     }
                     else
                     {
-                        File.Copy(file, aimPath + Path.GetFileName(file), true); // 复制文件
+                        // A file that cannot be copied is passed over, so the rest are still copied.
+                        try
+                        {
+                            File.Copy(file, aimPath + Path.GetFileName(file), true); // 复制文件
+                        }
+                        catch (IOException)
+                        {
+                            Console.WriteLine("无法复制!");
+                        }
                     }
                 }
             }

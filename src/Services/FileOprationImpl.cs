@@ -417,10 +417,11 @@ namespace MovieMaker.Bll.Services
                 startInfo.RedirectStandardOutput = true;
                 process.StartInfo = startInfo;
                 process.Start();
-                // This blocks until the external program exits, and the program writes one
-                // selected path per line to standard output.
-                process.WaitForExit();
+                // The program writes one selected path per line to standard output. It is read to
+                // the end before waiting, so a long list cannot fill the pipe and block the program.
                 var fileNames = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                process.Close();
                 // If the program is missing or prints nothing, null is returned, as with a
                 // cancelled dialog.
                 if (!string.IsNullOrEmpty(fileNames))
@@ -582,15 +583,15 @@ namespace MovieMaker.Bll.Services
                         continue;
                     }
                     // The PNG is copied into memory first so the temp thumbnail file is not locked
-                    // by the Image and can be deleted below.
-                    using (MemoryStream ms = new MemoryStream())
+                    // by the Image and can be deleted below. The Image reads from that stream for
+                    // as long as it lives, so the stream is rewound and left open.
+                    MemoryStream ms = new MemoryStream();
+                    using (Bitmap bmp = new Bitmap(thumImagePath))
                     {
-                        using (Bitmap bmp = new Bitmap(thumImagePath))
-                        {
-                            bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-                        }
-                        model.ItemImage = Image.FromStream(ms);
+                        bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
                     }
+                    ms.Position = 0;
+                    model.ItemImage = Image.FromStream(ms);
                     model.ItemImage.Tag = model.ID;
 
                     // The thumbnail is deleted once it has been copied, so
@@ -604,7 +605,10 @@ namespace MovieMaker.Bll.Services
                         Image bmp = null;
                         if (string.Compare(extension, ".ico", true) == 0)
                         {
-                            bmp = Image.FromHbitmap(Icon.ExtractAssociatedIcon(model.PreviewPath).ToBitmap().GetHbitmap());
+                            using (Icon icon = Icon.ExtractAssociatedIcon(model.PreviewPath))
+                            {
+                                bmp = icon.ToBitmap();
+                            }
                         }
                         else
                         {
@@ -635,8 +639,10 @@ namespace MovieMaker.Bll.Services
 
                             model.BarFile = propertyInfo?.Audio != null ? "NoEmpty" : string.Empty;
                         }
+                        // The picture is opened only to check that it loads, so it is released here.
+                        bmp?.Dispose();
                     }
-                    catch (Exception) { }
+                    catch (Exception) { continue; }
                 }
                 else if (AudioTypeList.Contains(extension.ToLower()))
                 {

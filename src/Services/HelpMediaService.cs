@@ -21,9 +21,9 @@ namespace MovieMaker.Bll.Services
             {
                 if (IsShowHelpMedia)
                 {
-                    // Creates the marker so later launches see it; the handle returned is not
-                    // closed here, and any failure is ignored.
-                    File.Create(PathUtils.IsFirstRunCachePath);
+                    // Creates the marker so later launches see it, and closes it at once; any
+                    // failure is ignored.
+                    File.Create(PathUtils.IsFirstRunCachePath).Dispose();
                 }
             }
             catch (System.Exception)

@@ -256,7 +256,7 @@ namespace MovieMaker.Bll.Services
 
                             // 获取对应的json文件路径并复制
                             string customizeFilePath = Path.GetFileNameWithoutExtension(outHtmlPath);
-                            string jsonCustomizeFile = outHtmlPath.Replace(customizeFilePath, customizeFilePath + "_customize");
+                            string jsonCustomizeFile = Path.Combine(Path.GetDirectoryName(outHtmlPath), customizeFilePath + "_customize" + Path.GetExtension(outHtmlPath));
                             string jsonCustomizeFileName = Path.Combine(saveDir, Path.GetFileName(jsonCustomizeFile));
                             File.Copy(jsonCustomizeFile, jsonCustomizeFileName, true);
 
@@ -289,7 +289,7 @@ namespace MovieMaker.Bll.Services
             startInfo.UseShellExecute = true;
             startInfo.WorkingDirectory = Environment.CurrentDirectory;
             startInfo.FileName = "explorer.exe";
-            startInfo.Arguments = this.SavePath;
+            startInfo.Arguments = "\"" + this.SavePath + "\"";
             startInfo.Verb = "runas";
             System.Diagnostics.Process process = null;
             try
@@ -304,10 +304,7 @@ namespace MovieMaker.Bll.Services
             {
                 if (process != null)
                 {
-                    if (!process.HasExited)
-                    {
-                        process.Close();
-                    }
+                    process.Close();
                 }
             }
         }

@@ -7,6 +7,7 @@ using MovieMaker.Models.JsonModels;
 using MovieMaker.Models.Model;
 using MovieMaker.Models.Model.EnumType;
 using System;
+using System.Threading;
 using System.Timers;
 
 namespace MovieMaker.Bll.Services
@@ -24,6 +25,8 @@ namespace MovieMaker.Bll.Services
         int _FrameNo = 0;
         int maxNum = 10;
         bool m_isStop = true;
+        readonly object m_statusLock = new object();
+        readonly object m_tickLock = new object();
 
         #endregion
 
@@ -183,9 +186,17 @@ namespace MovieMaker.Bll.Services
 
         private void M_timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            if (m_isStop)
+            // A tick that finds the one before it still running is skipped, so ticks never overlap.
+            if (m_isStop || !Monitor.TryEnter(m_tickLock))
                 return;
-            UpdatePro();
+            try
+            {
+                UpdatePro();
+            }
+            finally
+            {
+                Monitor.Exit(m_tickLock);
+            }
         }
 
         private void UpdatePlayStatus()
@@ -253,9 +264,13 @@ namespace MovieMaker.Bll.Services
             }
             set
             {
-                // Only a real change acts, and OnPlayStatusChanged fires once per change.
-                if (value != _status)
+                // Only a real change acts, and OnPlayStatusChanged fires once per change. The change
+                // and the timer are switched under the lock, so a timer tick and the caller cannot
+                // both make one change; the events are raised outside it.
+                lock (m_statusLock)
                 {
+                    if (value == _status)
+                        return;
                     _status = value;
                     if (value == PlayStatus.Play)
                     {
@@ -270,14 +285,15 @@ namespace MovieMaker.Bll.Services
                     }
                     else
                     {
-                        // Leaving Play stops polling, then pushes one final progress update so the
-                        // view matches where it stopped.
+                        // Leaving Play stops polling, then pushes one final progress update below
+                        // so the view matches where it stopped.
                         m_timer.Stop();
                         m_isStop = true;
-                        UpdatePro();
                     }
-                    OnPlayStatusChanged?.Invoke(null, value);
                 }
+                if (value != PlayStatus.Play)
+                    UpdatePro();
+                OnPlayStatusChanged?.Invoke(null, value);
             }
         }
         /// <summary>

@@ -29,6 +29,7 @@ namespace MovieMaker.Bll.Services
         private int _currentFrameNo = 0;
         private ILog m_logger;
         private EPort m_ePort;
+        private readonly object _TickLock = new object();
 
         /// <summary>
         /// 播放窗口ID
@@ -171,22 +172,29 @@ namespace MovieMaker.Bll.Services
         {
             // The token and flag stop a tick that was already queued from acting after Pause or
             // Stop.
-            if (_Token == null || _Token.IsCancellationRequested || !_IsTimerWorking)
+            // A tick that finds the one before it still running is skipped, so ticks never overlap.
+            if (_Token == null || _Token.IsCancellationRequested || !_IsTimerWorking || !Monitor.TryEnter(_TickLock))
                 return;
-
-            var currentFrame = ExecuteFrameCommand(MovieCommand.GetCurrentFrame);
-            // Checked again because the frame query blocks, and the state may change while it
-            // waits.
-            if (!_IsTimerWorking) return;
-            // Reaching the last index counts as the end. Stop resets the position to 0 and reports
-            // it, so this tick reports nothing more.
-            var isComplete = currentFrame == TotalFrameNo;
-            if (isComplete)
-                Stop();
-            if (_IsTimerWorking && !isComplete && _Token != null && !_Token.IsCancellationRequested)
+            try
             {
-                CurrentFrameNo = (isComplete ? 0 : currentFrame);
-                UpdateProgress(CurrentFrameNo, TotalFrameNo, true);
+                var currentFrame = ExecuteFrameCommand(MovieCommand.GetCurrentFrame);
+                // Checked again because the frame query blocks, and the state may change while it
+                // waits.
+                if (!_IsTimerWorking) return;
+                // Reaching the last index counts as the end. Stop resets the position to 0 and
+                // reports it, so this tick reports nothing more.
+                var isComplete = currentFrame == TotalFrameNo;
+                if (isComplete)
+                    Stop();
+                if (_IsTimerWorking && !isComplete && _Token != null && !_Token.IsCancellationRequested)
+                {
+                    CurrentFrameNo = (isComplete ? 0 : currentFrame);
+                    UpdateProgress(CurrentFrameNo, TotalFrameNo, true);
+                }
+            }
+            finally
+            {
+                Monitor.Exit(_TickLock);
             }
         }
 

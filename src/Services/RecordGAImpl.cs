@@ -81,6 +81,7 @@ namespace MovieMaker.Bll.Services
                         p.Start();
                         // This blocks the pool thread until the helper exits. There is no timeout.
                         p.WaitForExit();
+                        p.Close();
                     }
                 }
                 catch (Exception ex)

@@ -218,7 +218,15 @@ namespace MovieMaker.Bll.Services
                             string fileFullName = file;
                             string fileName = Path.GetFileName(file);
                             string newFileFullName = aimPath + fileName;
-                            File.Copy(fileFullName, newFileFullName, true);
+                            // A file that cannot be copied is passed over, so the rest are still copied.
+                            try
+                            {
+                                File.Copy(fileFullName, newFileFullName, true);
+                            }
+                            catch(IOException)
+                            {
+                                m_logger.Log(LogType.INFO, "copy " + fileFullName + " fail");
+                            }
                         }
                     }
                 }

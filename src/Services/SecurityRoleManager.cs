@@ -74,19 +74,17 @@ namespace MovieMaker.Bll.Services
         {
             var accessControl = direcotryInfo.GetAccessControl(AccessControlSections.All);
             var inherit = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
-            var everyone = new FileSystemAccessRule("Everyone", FileSystemRights.Modify, inherit, PropagationFlags.None, AccessControlType.Allow);
-            var users = new FileSystemAccessRule("Users", FileSystemRights.Modify, inherit, PropagationFlags.None, AccessControlType.Allow);
+            // Modify rights go to the current user alone, not to every local user.
+            var currentUser = new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.Modify, inherit, PropagationFlags.None, AccessControlType.Allow);
             bool modified;
-            accessControl.ModifyAccessRule(AccessControlModification.Add, everyone, out modified);
-            accessControl.ModifyAccessRule(AccessControlModification.Add, users, out modified);
+            accessControl.ModifyAccessRule(AccessControlModification.Add, currentUser, out modified);
             return accessControl;
         }
 
         private FileSecurity GetFileSecurity(FileInfo fileInfo)
         {
             var accessControl = fileInfo.GetAccessControl();
-            accessControl.AddAccessRule(new FileSystemAccessRule("Everyone", FileSystemRights.Modify, AccessControlType.Allow));
-            accessControl.AddAccessRule(new FileSystemAccessRule("Users", FileSystemRights.Modify, AccessControlType.Allow));
+            accessControl.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.Modify, AccessControlType.Allow));
             return accessControl;
         }
 

@@ -45,8 +45,11 @@ namespace MovieMaker.Bll.Services
 			}
 			_PositionStack.Clear();
 
+			// Each loop keeps the token of its own start, so a loop left from an earlier start
+			// ends when that start is stopped and never takes up a later one.
 			_TokenSource = new CancellationTokenSource();
-			_SeekTask = Task.Factory.StartNew(SeekMethod);
+			var token = _TokenSource.Token;
+			_SeekTask = Task.Factory.StartNew(() => SeekMethod(token));
 		}
 
 		/// <summary>
@@ -62,7 +65,7 @@ namespace MovieMaker.Bll.Services
 			}
 
 			//立即销毁任务
-			_TokenSource.Cancel();
+			_TokenSource?.Cancel();
 			_TokenSource = null;
 			_SeekTask = null;
 		}
@@ -70,12 +73,10 @@ namespace MovieMaker.Bll.Services
 		/// <summary>
 		/// seek方法循环
 		/// </summary>
-		private void SeekMethod()
+		private void SeekMethod(CancellationToken token)
 		{
-			while(null != _TokenSource && !_TokenSource.IsCancellationRequested)
+			while(!token.IsCancellationRequested)
 			{
-				var token = _TokenSource.Token;
-
 				//数据出栈
 				int position;
 				if(_PositionStack.TryPop(out position))

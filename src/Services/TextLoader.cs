@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows;
+using System.Xml;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using MovieMaker.Bll.Interfaces;
@@ -10,6 +11,7 @@ using MovieMaker.Common.Base;
 using MovieMaker.Common.Factory;
 using MovieMaker.Common.Model;
 using MovieMaker.Common.Utls;
+using MovieMaker.Communication.ITF;
 using MovieMaker.Infrastructure.Interfaces;
 using MovieMaker.LogFactory.ITF;
 using MovieMaker.Models;
@@ -42,7 +44,7 @@ namespace MovieMaker.Bll.Services
         /// 初始化数据
         /// </summary>
         /// <param name="materialType"></param>
-        public TextLoader(string materialType)
+        public TextLoader(string materialType) : this(null, new FileOprationImpl(null, new IPCContainer()))
         {
             this._materialTypeName = materialType;
         }
@@ -63,8 +65,8 @@ namespace MovieMaker.Bll.Services
             // AllDirectories means every nested folder, including category folders, is tried as a
             // material; folders lacking a thumbnail simply return null and are skipped.
             string[] folders = Directory.GetDirectories(folderPath, "*", SearchOption.AllDirectories);
-            // Enumeration is lazy, so folders are read only as the caller iterates, and a
-            // malformed XML file throws in the middle of iteration.
+            // Enumeration is lazy, so folders are read only as the caller iterates; a folder whose
+            // XML file is malformed is left out like any other folder that is not a material.
             foreach (var val in folders)
             {
                 var p = LoadSingleMaterial(val);
@@ -176,7 +178,15 @@ namespace MovieMaker.Bll.Services
             var htmlEditPath = allFIles.FirstOrDefault(a => a.EndsWith($"edit.html", StringComparison.OrdinalIgnoreCase));
             var htmlFullScreenPath = allFIles.FirstOrDefault(a => a.EndsWith($"fullscreen.html", StringComparison.OrdinalIgnoreCase));
 
-            var xml = XElement.Load(xmlFile);
+            XElement xml;
+            try
+            {
+                xml = XElement.Load(xmlFile);
+            }
+            catch (XmlException)
+            {
+                return null;
+            }
             // Only a direct child "effect" of the root is read; a deeper or differently cased
             // element is not found and the material is dropped.
             var effectElem = xml.XPathSelectElement("effect");

@@ -207,14 +207,12 @@ namespace MovieMaker.Bll.Services
                 return Image.FromHbitmap(System.Drawing.Icon.ExtractAssociatedIcon(filePath).ToBitmap().GetHbitmap());
             }
             
-            using (var fs = File.OpenRead(filePath))
-            {
-                // The stream is closed after FromStream returns, which GDI+ images loaded from a
-                // stream may still depend on.
-                Image image = Image.FromStream(fs);
-                OrientationImage(image);
-                return image;
-            }
+            // GDI+ images loaded from a stream read from it for as long as they live, so the file
+            // is read into a memory stream that is left open with the image.
+            var fs = new MemoryStream(File.ReadAllBytes(filePath));
+            Image image = Image.FromStream(fs);
+            OrientationImage(image);
+            return image;
         }
 
         /// <summary>

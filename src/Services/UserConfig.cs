@@ -22,9 +22,9 @@ namespace MovieMaker.Bll.Services
         void LoadConfig()
         {
             string applicationConfigFilePath = Path.Combine(PathUtils.CachePath, $@"userconfig.json");
-            var userConfigContent = File.Exists(applicationConfigFilePath) ? File.ReadAllText(applicationConfigFilePath,Encoding.UTF8):"";
             try
             {
+                var userConfigContent = File.Exists(applicationConfigFilePath) ? File.ReadAllText(applicationConfigFilePath,Encoding.UTF8):"";
                 m_dicConfig = JsonConvert.DeserializeObject<Dictionary<object, object>>(userConfigContent);
             }
             catch
@@ -58,8 +58,11 @@ namespace MovieMaker.Bll.Services
 
         public void Set<T>(string key, T value)
         {
-            m_dicConfig[key] = value;
-            Store();
+            lock(m_lockObject)
+            {
+                m_dicConfig[key] = value;
+                Store();
+            }
         }
     }
 }

@@ -69,7 +69,10 @@ namespace MovieMaker.Bll.Services
             {
                 if (isWriteUserData == 1)
                 {
-                    this.WriteXmlFile(this.logSavePath + this.writeLogFileName + ".xml");
+                    lock (locker)
+                    {
+                        this.WriteXmlFile(this.logSavePath + this.writeLogFileName + ".xml");
+                    }
                     this.writeLogTimer.Stop();
                     var dmpSvc = new DMPService(m_logger, this);
                     dmpSvc.Compress(MovieMaker.Common.Utls.PathUtils.LogPath);
@@ -80,7 +83,11 @@ namespace MovieMaker.Bll.Services
 
         private void WriteLogTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            this.WriteXmlFile(logSavePath + writeLogFileName + ".xml");
+            // Flushes take the records' lock, so two flushes never load and save the file at once.
+            lock (locker)
+            {
+                this.WriteXmlFile(logSavePath + writeLogFileName + ".xml");
+            }
         }
 
         /// <summary>
@@ -623,10 +630,12 @@ namespace MovieMaker.Bll.Services
                 try
                 {
                     CreateSaveCmdFile();
-                    StreamWriter writer = File.CreateText(cmdFilePath);
-                    var jsonStr = JsonConvert.SerializeObject(batchCommands); //to json
-                    writer.WriteLine(jsonStr);
-                    writer.Close();
+                    using (StreamWriter writer = File.CreateText(cmdFilePath))
+                    {
+                        var jsonStr = JsonConvert.SerializeObject(batchCommands); //to json
+                        writer.WriteLine(jsonStr);
+                        writer.Close();
+                    }
                 }
                 catch (Exception ex)
                 {

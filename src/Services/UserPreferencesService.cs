@@ -25,21 +25,32 @@ namespace MovieMaker.Bll.Services
             // Defaults to true, and stays true when the file cannot be loaded or its value does
             // not parse.
             showAd = true;
-            if (!File.Exists(PathUtils.UserPreferencesCachePath))
-            {
-                CreateUserPreferences();
-            }
             try
             {
+                if (!File.Exists(PathUtils.UserPreferencesCachePath))
+                {
+                    CreateUserPreferences();
+                }
                 xmlDoc.Load(PathUtils.UserPreferencesCachePath);
                 string value = Read("/UserPreferences/ShowAD", "Value");
-                if (!string.IsNullOrWhiteSpace(value))
+                bool parsed;
+                if (!string.IsNullOrWhiteSpace(value) && bool.TryParse(value, out parsed))
                 {
-                    bool.TryParse(value, out showAd);
+                    showAd = parsed;
                 }
             }
             catch (Exception)
             {
+                // A file that cannot be written or loaded leaves the defaults in memory, and they
+                // are written over a corrupt file, so later updates find their node.
+                xmlDoc.RemoveAll();
+                try
+                {
+                    CreateUserPreferences();
+                }
+                catch (Exception)
+                {
+                }
             }
         }
 

@@ -49,7 +49,7 @@ namespace MovieMaker.Bll.Services
             mProcessStartInfo.UseShellExecute = true;
             mProcessStartInfo.WorkingDirectory = Environment.CurrentDirectory;
             mProcessStartInfo.FileName = "explorer.exe";
-            mProcessStartInfo.Arguments = SavePath;
+            mProcessStartInfo.Arguments = "\"" + SavePath + "\"";
             // The "runas" verb asks for elevation, so the user may be prompted and declining lands
             // in the catch.
             mProcessStartInfo.Verb = "runas";
@@ -64,7 +64,7 @@ namespace MovieMaker.Bll.Services
             }
             finally
             {
-                if (myProcess != null && !myProcess.HasExited)
+                if (myProcess != null)
                 {
                     myProcess.Close();
                 }
@@ -226,9 +226,8 @@ namespace MovieMaker.Bll.Services
                             // 依赖后缀 _customize
                             string htmlFilePathWithoutExtension = Path.GetFileNameWithoutExtension(htmlFile);
                             // Expects a sibling file named with "_customize" before the extension,
-                            // e.g. "resource.html" pairs with "resource_customize.html"; Replace
-                            // also changes any earlier occurrence of that name in the path.
-                            string customizeHtmlFile = htmlFile.Replace(htmlFilePathWithoutExtension, htmlFilePathWithoutExtension + "_customize");
+                            // e.g. "resource.html" pairs with "resource_customize.html".
+                            string customizeHtmlFile = Path.Combine(Path.GetDirectoryName(htmlFile), htmlFilePathWithoutExtension + "_customize" + Path.GetExtension(htmlFile));
                             string customizeHtmlFilePathName = Path.GetFileName(customizeHtmlFile);
                             string customizeHtmlPath = Path.Combine(saveDir, customizeHtmlFilePathName);
                             File.Copy(customizeHtmlFile, customizeHtmlPath, true);

@@ -364,6 +364,10 @@ namespace MovieMaker.Bll.Tests
             Assert.Equal("00:00:03.02", model.Duration);
             Assert.Equal(DownloadStates.Success, model.DnldState);
             Assert.True(model.IsDownload);
+
+            var byTypeName = new MaterialModel();
+            new TextLoader(MaterialType.Text.ToString()).ReLoadSingleMaterial(byTypeName, folder);
+            Assert.Equal(77, byTypeName.FpsLength);
         }
 
         [Fact]
@@ -374,6 +378,7 @@ namespace MovieMaker.Bll.Tests
             CaptionFolder(library, "NoName", "<effect sortIndex=\"1\"/>");
             File.Delete(Path.Combine(CaptionFolder(library, "NoVideo", "<effect name=\"x\"/>"), "NoVideo.webm"));
             File.Delete(Path.Combine(CaptionFolder(library, "NoXml", "<effect name=\"x\"/>"), "NoXml.xml"));
+            CaptionFolder(library, "Malformed", "<effect name=\"x\">");
             var loader = new TextLoader(m_log, NewFileOpration());
 
             var placeholder = Assert.Single(loader.LoadMultipleMaterial(library));
@@ -427,10 +432,23 @@ namespace MovieMaker.Bll.Tests
             var statuses = new ConcurrentQueue<PlayStatus>();
             var player = new PlayManager(EPort.MovieMaker, m_ipc, m_log, 0, 640, 360);
             player.OnPlayStatusChanged += (s, status) => statuses.Enqueue(status);
+            int running = 0, overlaps = 0;
+            player.OnPlayProgressChanged += (s, p) =>
+            {
+                // A listener slower than the 100 ms tick.
+                if (Interlocked.Increment(ref running) > 1)
+                {
+                    Interlocked.Increment(ref overlaps);
+                }
+                Thread.Sleep(250);
+                Interlocked.Decrement(ref running);
+            };
 
             player.Play(240);
 
             Assert.True(Wait.Until(() => statuses.Contains(PlayStatus.Stop), 5));
+            Assert.Equal(0, overlaps);
+            Assert.Single(statuses, PlayStatus.Stop);
             Assert.True(Wait.Until(() => m_ipc.Send(EPort.MovieMaker, m_ipc.BuildCommand(MovieCommand.GetCurrentFrame)).ToInt() == 0, 5));
         }
 

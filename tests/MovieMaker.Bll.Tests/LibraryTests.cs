@@ -192,6 +192,20 @@ namespace MovieMaker.Bll.Tests
 
             Assert.Contains("ValidUntil=\"2030-01-01\"", File.ReadAllText(PathUtils.UserPreferencesCachePath));
             Assert.Equal("True", UserPreferencesService.Read("/UserPreferences/ShowAD", "Value"));
+
+            // A preferences file that cannot be written leaves the defaults in memory.
+            File.Delete(PathUtils.UserPreferencesCachePath);
+            Directory.CreateDirectory(PathUtils.UserPreferencesCachePath);
+            try
+            {
+                typeof(UserPreferencesService).TypeInitializer.Invoke(null, null);
+                Assert.Equal("True", UserPreferencesService.Read("/UserPreferences/ShowAD", "Value"));
+            }
+            finally
+            {
+                Directory.Delete(PathUtils.UserPreferencesCachePath);
+                typeof(UserPreferencesService).TypeInitializer.Invoke(null, null);
+            }
         }
 
         [Fact]
